@@ -46,12 +46,19 @@ namespace Project_Tako
                     MessageBox.Show(ex.Message);
                 }
 
-                Application.Run(new ProjectTako.ProjectTako());
+                RunMainWindow();
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
             }
+        }
+
+        // TakoCore.dll is loaded when this is compiled, so only after the updater has replaced it.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void RunMainWindow()
+        {
+            Application.Run(new ProjectTako.ProjectTako());
         }
     }
 
@@ -72,7 +79,7 @@ namespace Project_Tako
         }
         public bool NeedsUpdate()
         {
-            string xFile = "data\\version.json";
+            string xFile = "data/version.json";
             string xContents = String.Empty;
             using (WebClient client = new WebClient())
             {
@@ -80,6 +87,7 @@ namespace Project_Tako
             }
             VERSION x = serializer.Deserialize<VERSION>(xContents);
             var serverVersion = x;
+            currentDllVersion = serverVersion;
 
             //install
             if (!File.Exists(xFile))
@@ -96,8 +104,6 @@ namespace Project_Tako
 
                 VERSION t = serializer.Deserialize<VERSION>(xContents);
                 var localVersion = t;
-
-                currentDllVersion = serverVersion;
 
                 return localVersion.Version < serverVersion.Version;
             }
@@ -132,16 +138,16 @@ namespace Project_Tako
             if (!File.Exists("FFXIMemory.dll"))
                 missingFiles.Add("http://updates.example/files/FFXIMemory.dll", "FFXIMemory.dll");
 
-            if (!File.Exists("data\\pointer.gif"))
+            if (!File.Exists("data/pointer.gif"))
                 missingFiles.Add("http://updates.example/files/data/pointer.gif", "data\\pointer.gif");
 
-            if (!File.Exists("data\\zones.xml"))
+            if (!File.Exists("data/zones.xml"))
                 missingFiles.Add("http://updates.example/files/data/zones.xml", "data\\zones.xml");
 
-            if (!File.Exists("data\\coords.txt"))
+            if (!File.Exists("data/coords.txt"))
                 missingFiles.Add("http://updates.example/files/data/coords.txt", "data\\coords.txt");
 
-            if (!File.Exists("data\\maps.ini"))
+            if (!File.Exists("data/maps.ini"))
                 missingFiles.Add("http://updates.example/files/data/maps.ini", "data\\maps.ini");
 
             if (!File.Exists("WindowerInput.dll"))
@@ -156,7 +162,7 @@ namespace Project_Tako
         {
             try
             {
-                string xFile = "maps\\version.json";
+                string xFile = "maps/version.json";
                 string xContents = String.Empty;
                 using (WebClient client = new WebClient())
                 {
@@ -164,6 +170,7 @@ namespace Project_Tako
                 }
                 VERSION x = serializer.Deserialize<VERSION>(xContents);
                 var serverVersion = x;
+                currentMapVersion = serverVersion;
 
                 //install
                 if (!File.Exists(xFile))
@@ -180,8 +187,6 @@ namespace Project_Tako
 
                     VERSION t = serializer.Deserialize<VERSION>(xContents);
                     var localVersion = t;
-
-                    currentMapVersion = serverVersion;
 
                     return localVersion.Version < serverVersion.Version;
                 }
@@ -268,7 +273,7 @@ namespace Project_Tako
         {
             foreach (KeyValuePair<string, string> kvp in MissingFiles)
             {
-                while (WebClient.IsBusy) System.Threading.Thread.Sleep(100);
+                while (WebClient.IsBusy) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
 
                 progressBar1.Value = 0;
                 WebClient.DownloadFileAsync(new Uri(kvp.Key), kvp.Value);
@@ -286,7 +291,7 @@ namespace Project_Tako
         private void client_DownloadFileComplete(Object sender, AsyncCompletedEventArgs e)
         {
             filesDownloaded += 1;
-            while (WebClient.IsBusy) System.Threading.Thread.Sleep(100);
+            while (WebClient.IsBusy) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
 
             if (filesDownloaded == MissingFiles.Count)
             {
