@@ -14,7 +14,6 @@ namespace ProjectTako
         private ComboBox comboBox1;
         private CheckBox checkBox1;
         private TrackBar trackBar1;
-        private IContainer components = null;
 
         public ProjectTako()
         {
@@ -24,7 +23,6 @@ namespace ProjectTako
             this.Location = settings.StartLocation;
             this.checkBox1.Checked = settings.AutoSelect;
             this.trackBar1.Value = settings.TransparencyLevel;
-            this.Opacity = settings.TransparencyLevel / 100.0;
 
             ListPols();
             if (settings.AutoSelect)
@@ -68,15 +66,6 @@ namespace ProjectTako
         {
             settings.StartLocation = this.Location;
             settings.Save();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
         }
 
         private void InitializeComponent()
