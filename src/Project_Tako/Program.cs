@@ -228,6 +228,7 @@ namespace Project_Tako
     public class Updater : Form, IDisposable
     {
         private int filesDownloaded = 0;
+        private Exception downloadError;
         private WebClient WebClient;
         private Update clUpdate;
         private GroupBox groupBox1;
@@ -276,7 +277,7 @@ namespace Project_Tako
                 while (WebClient.IsBusy) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
 
                 progressBar1.Value = 0;
-                WebClient.DownloadFileAsync(new Uri(kvp.Key), kvp.Value);
+                WebClient.DownloadFileAsync(new Uri(kvp.Key), kvp.Value, kvp.Value);
             }
         }
 
@@ -291,10 +292,22 @@ namespace Project_Tako
         private void client_DownloadFileComplete(Object sender, AsyncCompletedEventArgs e)
         {
             filesDownloaded += 1;
+            if (e.Error != null)
+            {
+                downloadError = e.Error;
+                File.Delete(((string)e.UserState).Replace('\\', Path.DirectorySeparatorChar));
+            }
             while (WebClient.IsBusy) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
 
             if (filesDownloaded == MissingFiles.Count)
             {
+                if (downloadError != null)
+                {
+                    MessageBox.Show("Could not download the update. " + downloadError.Message);
+                    this.Close();
+                    return;
+                }
+
                 if (NeedsMaps)
                 {
                     using (ZipArchive archive = ZipFile.Open("maps.zip", ZipArchiveMode.Read))
@@ -324,6 +337,7 @@ namespace Project_Tako
         {
             if (this.WebClient != null)
                 this.WebClient.Dispose();
+            base.Dispose();
         }
 
         private void button1_Click(object sender, EventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -82,6 +83,35 @@ namespace Tako.Tests
 
             Assert.False(new Update().NeedsUpdate());
             Assert.False(new Update().MapsNeedUpdate());
+        }
+
+        [Fact]
+        public void UpdaterStopsWithoutRecordingTheVersionsWhenADownloadFails()
+        {
+            Directory.CreateDirectory("data");
+            File.WriteAllText("data/version.json", "{\"Version\":1.00}");
+            Update update = new Update();
+            var missing = new Dictionary<string, string> { { "http://updates.example/files/data/absent.txt", "data\\absent.txt" } };
+            bool messageShown = false;
+            using (var closeMessages = new System.Windows.Forms.Timer { Interval = 100, Enabled = true })
+            using (Updater updater = new Updater(update.NeedsUpdate(), false, missing, update))
+            {
+                closeMessages.Tick += (s, e) => Application.OpenForms.OfType<Form>().Where(f => !(f is Updater)).ToList()
+                    .ForEach(f => { messageShown = true; f.Close(); });
+                updater.QueueFiles();
+                updater.Show();
+                for (int i = 0; i < 300 && !updater.IsDisposed && !updater.Controls.OfType<Button>().Single().Enabled; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(100);
+                }
+                Assert.True(updater.IsDisposed);
+            }
+
+            Assert.True(messageShown);
+            Assert.False(File.Exists("data/absent.txt"));
+            Assert.True(File.Exists("TakoCore.dll"));
+            Assert.True(new Update().NeedsUpdate());
         }
     }
 }
