@@ -85,8 +85,7 @@ namespace Project_Tako
             {
                 xContents = client.DownloadString("http://updates.example/files/data/version.json");
             }
-            VERSION x = serializer.Deserialize<VERSION>(xContents);
-            var serverVersion = x;
+            VERSION serverVersion = serializer.Deserialize<VERSION>(xContents);
             currentDllVersion = serverVersion;
 
             //install
@@ -102,8 +101,7 @@ namespace Project_Tako
                     xContents = xReader.ReadToEnd();
                 }
 
-                VERSION t = serializer.Deserialize<VERSION>(xContents);
-                var localVersion = t;
+                VERSION localVersion = serializer.Deserialize<VERSION>(xContents);
 
                 return localVersion.Version < serverVersion.Version;
             }
@@ -168,8 +166,7 @@ namespace Project_Tako
                 {
                     xContents = client.DownloadString("http://updates.example/files/maps/version.json");
                 }
-                VERSION x = serializer.Deserialize<VERSION>(xContents);
-                var serverVersion = x;
+                VERSION serverVersion = serializer.Deserialize<VERSION>(xContents);
                 currentMapVersion = serverVersion;
 
                 //install
@@ -185,8 +182,7 @@ namespace Project_Tako
                         xContents = xReader.ReadToEnd();
                     }
 
-                    VERSION t = serializer.Deserialize<VERSION>(xContents);
-                    var localVersion = t;
+                    VERSION localVersion = serializer.Deserialize<VERSION>(xContents);
 
                     return localVersion.Version < serverVersion.Version;
                 }
