@@ -279,11 +279,11 @@ namespace Project_Tako
 
         private void client_downloadProgressChanged(Object sender, DownloadProgressChangedEventArgs e)
         {
-            double bytesIn = double.Parse(e.BytesReceived.ToString());
-            double totalBytes = e.TotalBytesToReceive > 0 ? double.Parse(e.TotalBytesToReceive.ToString()) : bytesIn;
+            double bytesIn = e.BytesReceived;
+            double totalBytes = e.TotalBytesToReceive > 0 ? e.TotalBytesToReceive : bytesIn;
             double percentage = bytesIn / totalBytes * 100;
 
-            this.progressBar1.Value = int.Parse(Math.Truncate(percentage).ToString());
+            this.progressBar1.Value = (int)percentage;
         }
         private void client_DownloadFileComplete(Object sender, AsyncCompletedEventArgs e)
         {
