@@ -45,10 +45,10 @@ namespace ProjectTako
                 }
                 // Deserializing builds a new Settings through this constructor, which creates the
                 // folder again.
-                Settings Json = new JavaScriptSerializer().Deserialize<Settings>(data);
-                this.StartLocation = Json.StartLocation;
-                this.AutoSelect = Json.AutoSelect;
-                this.TransparencyLevel = Json.TransparencyLevel;
+                Settings loaded = new JavaScriptSerializer().Deserialize<Settings>(data);
+                this.StartLocation = loaded.StartLocation;
+                this.AutoSelect = loaded.AutoSelect;
+                this.TransparencyLevel = loaded.TransparencyLevel;
             }
             catch
             {
